@@ -43,17 +43,10 @@ namespace TradingPlatform.BusinessLayer
             _to = to;
         }
 
-        public int Count => _symbol.BarsBetween(_from, _to).Count;
+        public int Count => _symbol.CountBetween(_from, _to);
 
         /// <summary>Offset 0 is the newest bar.</summary>
-        public HistoryItemBar this[int offset, SeekOriginHistory origin]
-        {
-            get
-            {
-                List<HistoryItemBar> bars = _symbol.BarsBetween(_from, _to);
-                return bars[bars.Count - 1 - offset];
-            }
-        }
+        public HistoryItemBar this[int offset, SeekOriginHistory origin] => _symbol.BarBetween(_from, _to, offset);
 
         public void Dispose()
         {

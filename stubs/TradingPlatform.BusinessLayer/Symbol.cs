@@ -72,9 +72,33 @@ namespace TradingPlatform.BusinessLayer
             }
         }
 
-        internal List<HistoryItemBar> BarsBetween(DateTime from, DateTime to)
+        internal int CountBetween(DateTime from, DateTime to)
         {
-            lock (_bars) return _bars.Where(b => b.TimeLeft >= from && b.TimeLeft <= to).ToList();
+            lock (_bars) return Bound(to, true) - Bound(from, false);
+        }
+
+        /// <summary>The bar at the offset back from the newest of those in [from, to].</summary>
+        internal HistoryItemBar BarBetween(DateTime from, DateTime to, int offset)
+        {
+            lock (_bars)
+            {
+                int first = Bound(from, false), end = Bound(to, true);
+                if (offset < 0 || offset >= end - first) throw new ArgumentOutOfRangeException(nameof(offset));
+                return _bars[end - 1 - offset];
+            }
+        }
+
+        /// <summary>Index of the first bar later than the time (after) or not earlier than it; bars are sorted.</summary>
+        int Bound(DateTime time, bool after)
+        {
+            int lo = 0, hi = _bars.Count;
+            while (lo < hi)
+            {
+                int mid = (lo + hi) / 2;
+                if (_bars[mid].TimeLeft < time || (after && _bars[mid].TimeLeft == time)) lo = mid + 1;
+                else hi = mid;
+            }
+            return lo;
         }
     }
 
