@@ -171,12 +171,12 @@ namespace GexBridge
                     LogLine("GexBridge L2 subscribe FAILED: " + ex.Message);
                 }
             }
-            if (Primary) ForceDeepLevel2();
             if (Primary)
             {
                 try { Symbol.NewLast += OnLast; }
                 catch (Exception ex) { LogLine("GexBridge NewLast FAILED: " + ex.Message); }
             }
+            if (Primary) ForceDeepLevel2();
             if (_isNq)
             {
                 try { HookEs(); }
@@ -820,6 +820,13 @@ namespace GexBridge
                             _crossBySymId[found.Id] = root;
                         }
                         found.NewLast += OnCrossLast;
+                        // OnClear may have emptied the map during a slow search; the handler then
+                        // comes off again.
+                        if (_closed)
+                        {
+                            found.NewLast -= OnCrossLast;
+                            return;
+                        }
                     }
                     catch (Exception ex)
                     {
@@ -1086,23 +1093,14 @@ namespace GexBridge
                 {
                     LogLine("GexBridge deepL2 scan err: " + ex.Message);
                 }
-                // Handlers move to the deeper symbol and OnLast leaves the chart symbol, so trades
-                // are not broadcast twice. When best is the chart symbol itself, its handlers are
-                // left as they are.
-                if (!ReferenceEquals(best, _depthSym) && !ReferenceEquals(best, Symbol))
+                // Handlers move from the symbol in use (the chart symbol at first) to the deeper
+                // one, so trades are not broadcast twice and one book feeds the accumulated levels.
+                if (!ReferenceEquals(best, DepthSymbol))
                 {
-                    if (_depthSym != null && !ReferenceEquals(_depthSym, Symbol))
-                    {
-                        try { _depthSym.NewLevel2 -= OnLevel2; } catch { }
-                        try { _depthSym.NewLast -= OnLast; } catch { }
-                    }
+                    try { DepthSymbol.NewLevel2 -= OnLevel2; } catch { }
+                    try { DepthSymbol.NewLast -= OnLast; } catch { }
                     try { best.NewLevel2 += OnLevel2; } catch { }
                     try { best.NewLast += OnLast; } catch { }
-                    try
-                    {
-                        if (Symbol != null) Symbol.NewLast -= OnLast;
-                    }
-                    catch { }
                 }
                 // OnClear is the only place that clears this, so it must be set even when
                 // unchanged.
