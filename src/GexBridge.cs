@@ -262,8 +262,8 @@ namespace GexBridge
                         MaybeTape(sym);
                         continue;
                     }
-                    // Once MaxOpts symbols are hooked, no more are added. Already-hooked ones are
-                    // still checked for tape at 254.
+                    // Once MaxOpts symbols are hooked, no more are added. Already-hooked ones met
+                    // before that are checked for tape above.
                     if (_opts.Count >= MaxOpts) break;
                     if (!InBand(sym)) continue;
                     sym.NewQuote += OnOptQuote;
@@ -793,8 +793,8 @@ namespace GexBridge
                     lock (_cross) _cross.TryGetValue(root, out current);
                     bool currentSame = current != null && Symbol != null && current.ConnectionId == Symbol.ConnectionId;
                     // A symbol already on the chart's connection is kept. Others get upgraded only
-                    // to a same-connection match (see 758). Search is tried only when nothing is
-                    // held at all.
+                    // to a same-connection match (the foundSame check below). Search is tried only
+                    // when nothing is held at all.
                     if (current != null && currentSame) continue;
                     Symbol found = FindCrossInCache(root, today);
                     if (found == null && current == null)
