@@ -88,7 +88,7 @@ namespace GexBridge
         bool Primary => AssetPort(_root) > 0;
 
         /// <summary>True when this instance serves the NQ family.</summary>
-        bool _isNq => _root == "NQ" || _root == "MNQ";
+        bool IsNq => _root == "NQ" || _root == "MNQ";
 
         /// <summary>Band gate for hooking — a strike outside ±OPT_BAND of the last trade price is not hooked.
         /// Unknown spot or strike passes.</summary>
@@ -177,23 +177,23 @@ namespace GexBridge
                 catch (Exception ex) { LogLine("GexBridge NewLast FAILED: " + ex.Message); }
             }
             if (Primary) ForceDeepLevel2();
-            if (_isNq)
+            if (IsNq)
             {
                 try { HookEs(); }
                 catch (Exception ex) { LogLine("GexBridge ES hook FAILED: " + ex.Message); }
             }
-            if (_isNq)
+            if (IsNq)
             {
                 try { HookCross(); }
                 catch (Exception ex) { LogLine("GexBridge CROSS hook FAILED: " + ex.Message); }
             }
-            if (_isNq)
+            if (IsNq)
                 _crossTimer = new Timer(_ => { try { HookCross(); } catch { } }, null, 120000, 120000);
             if (Primary)
                 _domTimer = new Timer(_ => SendDom(), null, 500, 50);
             if (Primary)
                 _barTimer = new Timer(_ => SendBars(), null, 1000, 15000);
-            if (_isNq)
+            if (IsNq)
             {
                 _esTimer = new Timer(_ =>
                 {
