@@ -282,7 +282,6 @@ namespace GexBridge
             if (_ul == null && Symbol != null && now - _lastUlScanMs >= 300000)
             {
                 _lastUlScanMs = now;
-                DateTime day = DateTime.UtcNow.Date;
                 Symbol best = null;
                 DateTime bestExp = DateTime.MaxValue;
                 var seen = new StringBuilder();
@@ -303,7 +302,7 @@ namespace GexBridge
                         seen.Append(fut.Name).Append("[exp=").Append(exp == default(DateTime) ? "?" : exp.ToString("yyyyMMdd")).Append(",ser=").Append(series).Append("] ");
                         // Picks the earliest unexpired futures contract that has at least one
                         // option series.
-                        if (series > 0 && exp != default(DateTime) && exp.Date >= day && exp < bestExp)
+                        if (series > 0 && exp != default(DateTime) && exp.Date >= today && exp < bestExp)
                         {
                             best = fut;
                             bestExp = exp;
@@ -1647,7 +1646,6 @@ namespace GexBridge
                 }
                 EnsureDepthHist();
                 CultureInfo inv = CultureInfo.InvariantCulture;
-                DateTime epoch = _epochUtc;
                 if (_hb.Count > 1)
                 {
                     double median = 0;
@@ -1704,7 +1702,7 @@ namespace GexBridge
                                 // minutes back from the newest chart bar (Time(0)). It only lines
                                 // up when the chart is on 1-minute bars, which liveMinute checks.
                                 // Out-of-range offsets are skipped.
-                                int offset = (int)Math.Round((Time(0).ToUniversalTime() - epoch.AddSeconds(bar.T)).TotalMinutes);
+                                int offset = (int)Math.Round((Time(0).ToUniversalTime() - _epochUtc.AddSeconds(bar.T)).TotalMinutes);
                                 if (offset >= 0 && offset < Count)
                                 {
                                     var (buy, sell) = Classify(offset);
@@ -1725,7 +1723,7 @@ namespace GexBridge
                 var chart = new StringBuilder();
                 for (int i = n - 1; i >= 0; i--)
                 {
-                    double t = (Time(i).ToUniversalTime() - epoch).TotalSeconds;
+                    double t = (Time(i).ToUniversalTime() - _epochUtc).TotalSeconds;
                     chart.Append("{\"type\":\"bar\",\"t\":").Append(((long)t).ToString(inv))
                          .Append(",\"o\":").Append(GetPrice(PriceType.Open, i).ToString(inv))
                          .Append(",\"h\":").Append(GetPrice(PriceType.High, i).ToString(inv))
